@@ -58,7 +58,7 @@ public class ServiceTests : IDisposable
         var card = Start("python3", Stubs + "virtual_card.py id Љубица Џонић" + new string('Ш', 130));
         foreach (var ws in new[] { a, b })
         {
-            Assert.Equal("Virtual PCD 00 00", await Next(ws, "reader"));
+            Assert.Equal("CARD_READING", await Next(ws));
             Assert.Equal("Ljubica Džonić" + new string('Š', 130), await Next(ws, "fullName"));
         }
         await ReRead(a);

@@ -15,6 +15,7 @@ public class CardReaderFactory : ICardReaderService
     private readonly HashSet<string> _present = [];
     private nint _context;
     private Task _watch = Task.CompletedTask;
+    private string? _problem;
 
     static CardReaderFactory() => NativeLibrary.SetDllImportResolver(typeof(CardReaderFactory).Assembly, (name, _, _) => name == Lib ? Native : 0);
 
@@ -69,7 +70,7 @@ public class CardReaderFactory : ICardReaderService
             }
             catch (Exception ex)
             {
-                AppLog.Log(LogLevel.Warning, $"Čitači kartica nisu dostupni: {ex.Message}");
+                if (_problem != (_problem = ex.Message)) AppLog.Log(LogLevel.Warning, $"Čitači kartica nisu dostupni: {ex.Message}");
             }
         }
     }

@@ -28,6 +28,6 @@ public static class AppLog
     {
         if (!_settings.EnableLogging) return;
         lock (Gate)
-            File.AppendAllText(AppContext.BaseDirectory + file, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {line}\n");
+            File.AppendAllText(AppContext.BaseDirectory + file, $"{DateTime.Now:s} {line}\n");
     }
 }

@@ -14,7 +14,7 @@ public class LicenseManager
     private static readonly string Fingerprint = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
         $"{Environment.MachineName}|{Environment.ProcessorCount}|{Environment.OSVersion}")));
     private static readonly LicenseInfo Unlicensed = new("Unlicensed", "none", 0, Environment.MachineName, Fingerprint);
-    private string _serverUrl = "";
+    private string? _serverUrl;
 
     public static LicenseManager Instance { get; } = new();
 
