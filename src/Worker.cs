@@ -180,21 +180,21 @@ public class Worker : BackgroundService
         {
             // Transliteration runs on every read, so the log lines and the broadcast both use the
             // converted result.
-            var listenData = CyrillicToLatinConverter.TransliterateCardResult(cardData, convertToLatin);
+            var result = CyrillicToLatinConverter.TransliterateCardResult(cardData, convertToLatin);
 
-            if (listenData.Success)
+            if (result.Success)
             {
                 // For the log label, the name is used first, then the registration number, then
                 // "OK".
-                _logger.LogInformation("💳 Uspešno pročitana kartica [{Type}] (ATR: {Atr}) ({NameOrReg}). Šaljem klijentima...", listenData.DocumentType, listenData.Atr ?? "N/A", listenData.FullName ?? listenData.RegNumber ?? "OK");
+                _logger.LogInformation("💳 Uspešno pročitana kartica [{Type}] (ATR: {Atr}) ({NameOrReg}). Šaljem klijentima...", result.DocumentType, result.Atr ?? "N/A", result.FullName ?? result.RegNumber ?? "OK");
             }
             else
             {
-                _logger.LogWarning("⚠️ Neuspešno očitavanje kartice [{Type}] (ATR: {Atr}). Greška: {Error}", listenData.DocumentType, listenData.Atr ?? "N/A", listenData.Error ?? "Nepoznato");
+                _logger.LogWarning("⚠️ Neuspešno očitavanje kartice [{Type}] (ATR: {Atr}). Greška: {Error}", result.DocumentType, result.Atr ?? "N/A", result.Error ?? "Nepoznato");
             }
 
             // Failed reads are broadcast too, so clients see the error as well as successes.
-            await _webSocketServer.BroadcastCardEventAsync(listenData);
+            await _webSocketServer.BroadcastCardEventAsync(result);
         };
 
         // 5. Prevezujemo uklanjanje kartice (CardRemoved event) sa emitovanjem preko WebSocket-a
