@@ -10,6 +10,7 @@ using EasySmartCardReader.Core.Interfaces;
 using EasySmartCardReader.Core.WebSocket;
 using EasySmartCardReader.Core.Helpers;
 using EasySmartCardReader.Core.Licensing;
+using EasySmartCardReader.Core.Models;
 
 namespace EasySmartCardReader.Service;
 
@@ -49,7 +50,7 @@ public class Worker : BackgroundService
         var insertionDelay = _configuration.GetValue<int>("CardInsertionDelayMs", 500);
 
         // Učitavanje postavki
-        EasySmartCardReader.Core.Helpers.AppLog.RefreshFromSettings(new EasySmartCardReader.Core.Models.AppSettingsModel
+        AppLog.RefreshFromSettings(new AppSettingsModel
         {
             LogLevel = currentLogLevel,
             EnableAppLogging = enableAppLogging,
